@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 
 namespace Drabedor.Agent.UI;
 
@@ -33,12 +34,12 @@ sealed class Pill : Control
         base.OnPaintBackground(pevent);
     }
 
-    public void Set(string text, Color color, bool pulse = false, string? template = null)
+    public void Set(string text, Color color, bool live = false, string? template = null)
     {
         Text = text;
         _color = color;
-        _pulsing = pulse;
-        if (pulse) _pulse.Start(); else { _pulse.Stop(); _phase = 0; }
+        _pulsing = live;
+        if (live) _pulse.Start(); else { _pulse.Stop(); _phase = 0; }
         var dotPad = Theme.S(this, 36);
         var h = Theme.S(this, 28);
         var measure = TextRenderer.MeasureText(text, Font).Width;

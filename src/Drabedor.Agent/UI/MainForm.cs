@@ -618,7 +618,7 @@ internal sealed class MainForm : Form
         var bar = new Panel { Dock = DockStyle.Top, Height = S(56), BackColor = Theme.Panel };
         bar.Paint += (_, e) =>
         {
-            using var accent = new LinearGradientBrush(new Rectangle(0, 0, Math.Max(4, bar.Width), S(3)), Theme.Brand, Theme.Brand2, 0);
+            using var accent = new LinearGradientBrush(new Rectangle(0, 0, Math.Max(4, bar.Width), S(3)), Theme.Brand, Theme.Brand2, 0f);
             e.Graphics.FillRectangle(accent, 0, 0, bar.Width, S(3));
             var gSize = S(18);
             Theme.DrawGlyph(e.Graphics, Theme.Glyph.Lock, new RectangleF(P, (bar.Height - gSize) / 2f, gSize, gSize), Theme.Brand2);

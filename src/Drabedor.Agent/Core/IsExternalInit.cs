@@ -1,0 +1,4 @@
+namespace System.Runtime.CompilerServices;
+
+/// <summary>net48'de record ve init için derleyicinin aradığı tür.</summary>
+internal static class IsExternalInit;

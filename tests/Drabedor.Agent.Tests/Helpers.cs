@@ -1,0 +1,53 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using Drabedor.Server;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Drabedor.Agent.Tests;
+
+internal static class Helpers
+{
+    /// <summary>Runs the WinForms message loop until the condition holds (or the time runs out).</summary>
+    public static bool Pump(Func<bool> until, int ms = 10000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!until())
+        {
+            if (sw.ElapsedMilliseconds > ms) return false;
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        return true;
+    }
+
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>The stand-in server on a free port and its address.</summary>
+    public static (StubServer Server, string Url) Server(string? version = null, string? exe = null)
+    {
+        var port = FreePort();
+        return (new StubServer(port, version, exe), $"http://127.0.0.1:{port}");
+    }
+
+    public static string Curl(string url, string? post = null)
+    {
+        using var web = new WebClient { Encoding = System.Text.Encoding.UTF8 };
+        return post == null ? web.DownloadString(url) : web.UploadString(url, post);
+    }
+
+    public static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    public static string Repo([System.Runtime.CompilerServices.CallerFilePath] string file = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
+}
