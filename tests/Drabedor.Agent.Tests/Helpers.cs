@@ -33,7 +33,7 @@ internal static class Helpers
     }
 
     /// <summary>The stand-in server on a free port and its address.</summary>
-    public static (StubServer Server, string Url) Server(string? version = null, string? exe = null)
+    public static (StubServer Server, string Url) StartServer(string? version = null, string? exe = null)
     {
         var port = FreePort();
         return (new StubServer(port, version, exe), $"http://127.0.0.1:{port}");

@@ -191,6 +191,7 @@ internal static class Toast
         {
             Text = title == null ? text : title + "\n" + text, AutoSize = true, MaximumSize = new Size(w - Theme.S(null, 28), 0),
             ForeColor = Theme.Text, Font = Theme.UiFont(9.5f), Location = new Point(Theme.S(null, 14), Theme.S(null, 14)),
+            BackColor = Theme.PanelGlass,
         };
         if (title != null) label.Font = Theme.UiFont(9.5f, FontStyle.Bold);
         f.Controls.Add(label);
