@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
 using Drabedor.Server;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -10,6 +11,36 @@ namespace Drabedor.Agent.Tests;
 
 internal static class Helpers
 {
+    static Helpers()
+    {
+        // Windows-only calls inside WinForms events (the cue banner) land here, as in Program.
+        Application.ThreadException += (_, _) => { };
+    }
+
+    /// <summary>Answers the next dialog titled <paramref name="title"/> (its accept or cancel button).</summary>
+    public static void Answer(string title, bool accept)
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 200 };
+        t.Tick += (_, _) =>
+        {
+            var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == title && x.Visible);
+            if (f == null) return;
+            t.Dispose();
+            ((Button)(accept ? f.AcceptButton : f.CancelButton)!).PerformClick();
+        };
+        t.Start();
+    }
+
+    public static T Field<T>(object o, string name)
+    {
+        var type = o.GetType();
+        while (type.GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance) == null) type = type.BaseType!;
+        return (T)type.GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(o)!;
+    }
+
+    public static void Sql(string sql) =>
+        Assert.True(Drabedor.Agent.Core.EvvotiaProbe.Mysql("-e", sql).Ok, sql);
+
     /// <summary>Runs the WinForms message loop until the condition holds (or the time runs out).</summary>
     public static bool Pump(Func<bool> until, int ms = 10000)
     {

@@ -6,17 +6,16 @@ namespace Drabedor.Agent.Core;
 internal static class TurkiyeIlIlce
 {
     private static readonly CultureInfo Tr = new("tr-TR");
-    private static readonly List<KeyValuePair<string, string[]>> Data = Load();
-    private static readonly Dictionary<string, string[]> ByName = Data.ToDictionary(p => p.Key, p => p.Value, StringComparer.Create(Tr, true));
+    private static readonly Dictionary<string, string[]> ByName = Load();
 
-    public static string[] Iller { get; } = Data.Select(p => p.Key).ToArray();
+    public static string[] Iller { get; } = ByName.Keys.OrderBy(x => x, StringComparer.Create(Tr, false)).ToArray();
 
     /// <summary>İlin ilçeleri; bilinmeyen il için boş.</summary>
-    public static string[] Ilceler(string? il) => il != null && ByName.TryGetValue(il.Trim(), out var list) ? list : [];
+    public static string[] Ilceler(string? il) => il != null && ByName.TryGetValue(il.Trim().ToUpper(Tr), out var list) ? list : [];
 
     /// <summary>Metinle (Türkçe büyük/küçük harf farkı gözetmeden) aynı olan öğe; yoksa null.</summary>
     public static string? Bul(string[] items, string? text) =>
-        items.FirstOrDefault(i => string.Compare(i, text?.Trim(), Tr, CompareOptions.IgnoreCase) == 0);
+        items.FirstOrDefault(i => i.ToUpper(Tr) == text?.Trim().ToUpper(Tr));
 
     /// <summary>Yazılan metne en uygun öğe: aynısı, aksanları yok sayınca aynısı, ya da tek öğenin başı; yoksa null.</summary>
     public static string? Tahmin(string[] items, string? text)
@@ -30,16 +29,16 @@ internal static class TurkiyeIlIlce
         return starts.Count == 1 ? starts[0] : null;
     }
 
-    private static List<KeyValuePair<string, string[]>> Load()
+    private static Dictionary<string, string[]> Load()
     {
         using var s = typeof(TurkiyeIlIlce).Assembly.GetManifestResourceStream("TurkiyeIlIlce.txt")!;
         using var r = new StreamReader(s);
-        var list = new List<KeyValuePair<string, string[]>>();
+        var list = new Dictionary<string, string[]>();
         while (r.ReadLine() is { } line)
         {
             var colon = line.IndexOf(':');
             if (colon <= 0) continue;
-            list.Add(new(line.Substring(0, colon).Trim(), line.Substring(colon + 1).Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray()));
+            list[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
         }
         return list;
     }
