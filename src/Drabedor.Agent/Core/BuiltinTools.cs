@@ -104,7 +104,8 @@ internal static class BuiltinTools
     private static (bool, string) CleanTemp()
     {
         long freed = 0;
-        foreach (var f in new DirectoryInfo(Path.GetTempPath()).EnumerateFiles("*", SearchOption.AllDirectories))
+        var temp = Environment.GetEnvironmentVariable("TEMP") ?? Path.GetTempPath(); // %TEMP%
+        foreach (var f in new DirectoryInfo(temp).EnumerateFiles("*", SearchOption.AllDirectories))
         {
             try { var size = f.Length; f.Delete(); freed += size; }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { } // kullanımdaki dosya

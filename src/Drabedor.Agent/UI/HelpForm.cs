@@ -64,7 +64,8 @@ internal sealed class HelpForm : GdDialog
     {
         if (item.Video != null)
         {
-            try { Process.Start(new ProcessStartInfo(item.Video) { UseShellExecute = true }); }
+            // explorer.exe adresi varsayılan tarayıcıda açar
+            try { Process.Start(new ProcessStartInfo("explorer.exe", item.Video) { UseShellExecute = false }); }
             catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
             {
                 Log.Write("Video açılamadı: " + ex.Message);
