@@ -18,15 +18,19 @@ internal static class Helpers
     }
 
     /// <summary>Answers the next dialog titled <paramref name="title"/> (its accept or cancel button).</summary>
-    public static void Answer(string title, bool accept)
+    public static void Answer(string title, bool accept) =>
+        WhenShown<Form>(f => f.Text == title, f => ((Button)(accept ? f.AcceptButton : f.CancelButton)!).PerformClick());
+
+    /// <summary>Acts on the next matching window from a timer: a modal dialog runs its own message loop.</summary>
+    public static void WhenShown<T>(Func<T, bool> match, Action<T> act) where T : Form
     {
         var t = new System.Windows.Forms.Timer { Interval = 200 };
         t.Tick += (_, _) =>
         {
-            var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == title && x.Visible);
+            var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && match(x));
             if (f == null) return;
             t.Dispose();
-            ((Button)(accept ? f.AcceptButton : f.CancelButton)!).PerformClick();
+            act(f);
         };
         t.Start();
     }

@@ -104,8 +104,7 @@ internal sealed class RemoteSession
                 case "lock": LocalInputGuard.SwallowLocal = On(); break;
                 case "keyframe": _keyFrame = true; break;
                 case "nack": _pacer?.Resend(m.GetProperty("pid").GetUInt16(), m.GetProperty("blp").GetUInt16()); break;
-                case "cursor": ScreenCapture.DrawCursor = On(); break;
-                case "gpu": ScreenCapture.UseGpu = On(); break;
+                case "cursor": case "gpu": CaptureSetting(m.GetProperty("t").GetString()!, On()); break;
                 case "quality":
                     _preset = QualityPreset.FromKey(m.GetProperty("key").GetString() ?? "");
                     _encoder?.SetBitrate(_preset.Kbps);
@@ -116,6 +115,16 @@ internal sealed class RemoteSession
         {
             Log.Write("Kontrol mesajı okunamadı: " + ex.Message);
         }
+        catch (TypeInitializationException ex) // ekranı yakalanamayan yerde ScreenCapture açılamaz
+        {
+            Log.Write("Ekran ayarı uygulanamadı: " + ex.GetBaseException().Message);
+        }
+    }
+
+    private static void CaptureSetting(string what, bool on)
+    {
+        if (what == "cursor") ScreenCapture.DrawCursor = on;
+        else ScreenCapture.UseGpu = on;
     }
 
     /// <summary>Sohbet penceresini açar (UI iş parçacığında çağrılır).</summary>
