@@ -306,9 +306,9 @@ public sealed class StubServer : IDisposable
             case "get": return SendFiles(t, new { t = "get", i = int.Parse(q["i"] ?? "0") });
             case "cancel": return SendFiles(t, new { t = "cancel" });
             case "send":
-                // Dosyayı istemci→ajan yönünde yollar: fs, parçalar, fe (abort=1: yarısında fx)
+                // The file towards the agent: fs, chunks, fe (abort=1: fx halfway; size=N: announce another size)
                 var abort = q["abort"] == "1";
-                SendFiles(t, new { t = "fs", name = q["name"] ?? "dosya", size = (long)body.Length, clip = q["clip"] == "1", dir = q["dir"], rel = q["rel"], last = q["last"] == "1" });
+                SendFiles(t, new { t = "fs", name = q["name"] ?? "dosya", size = long.Parse(q["size"] ?? body.Length.ToString()), clip = q["clip"] == "1", dir = q["dir"], rel = q["rel"], last = q["last"] == "1" });
                 var len = abort ? body.Length / 2 : body.Length;
                 for (var off = 0; off < len; off += 16384) t.Files!.send(body, off, Math.Min(16384, len - off));
                 return SendFiles(t, new { t = abort ? "fx" : "fe" });
