@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Drabedor.Agent.Core;
 using Drabedor.Agent.UI;
@@ -13,6 +15,23 @@ internal static class Program
     /// </summary>
     [STAThread]
     private static void Main(string[] args)
+    {
+        AppDomain.CurrentDomain.AssemblyResolve += LoadEmbedded;
+        Run(args);
+    }
+
+    /// <summary>Exe'nin yanında olmayan bağımlılık (kurulu kopya, güncelleme) exe'nin içinden yüklenir.</summary>
+    private static Assembly? LoadEmbedded(object? sender, ResolveEventArgs e)
+    {
+        using var s = typeof(Program).Assembly.GetManifestResourceStream("lib/" + new AssemblyName(e.Name).Name + ".dll");
+        if (s == null) return null;
+        var bytes = new byte[s.Length];
+        s.Read(bytes, 0, bytes.Length);
+        return Assembly.Load(bytes);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)] // bağımlılıklar LoadEmbedded kurulduktan sonra çözülsün
+    private static void Run(string[] args)
     {
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
         Application.ThreadException += (_, e) => Log.Write("Beklenmeyen hata: " + e.Exception);

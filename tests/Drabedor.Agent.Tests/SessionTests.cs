@@ -15,11 +15,11 @@ internal sealed class Desk : IDisposable
     public readonly AgentService Agent;
     public readonly MainForm Main;
 
-    public Desk(string? version = null, string? exe = null)
+    public Desk(string? version = null, string? updateUrl = null)
     {
-        (Server, Url) = StartServer(version, exe);
+        (Server, Url) = StartServer(version);
         Agent = new AgentService(new AgentConfig(Url));
-        Main = new MainForm(Agent, new Updater(new AgentConfig(Url)), startHidden: false);
+        Main = new MainForm(Agent, new Updater(new AgentConfig(updateUrl ?? Url)), startHidden: false);
         Main.Show();
         Assert.True(Pump(() => Curl(Url + "/admin/agents").Contains(Agent.Id + "\"")));
     }
