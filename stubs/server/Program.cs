@@ -151,7 +151,8 @@ public sealed class StubServer : IDisposable
         {
             if (!_agents.TryGetValue(id, out var a)) throw new InvalidOperationException("not registered");
             var until = DateTime.UtcNow.AddSeconds(20);
-            while (a.Events.Count == 0 && DateTime.UtcNow < until) Monitor.Wait(_gate, until - DateTime.UtcNow);
+            for (var left = until - DateTime.UtcNow; a.Events.Count == 0 && left > TimeSpan.Zero; left = until - DateTime.UtcNow)
+                Monitor.Wait(_gate, left);
             a.Seen = DateTime.UtcNow;
             var events = a.Events.ToArray();
             a.Events.Clear();
