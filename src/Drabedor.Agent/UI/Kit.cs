@@ -150,12 +150,10 @@ internal static class ConfirmDialog
             Text = title, AutoSize = true, MaximumSize = new Size(W - 2 * P, 0), Location = new Point(P, P),
             Font = Theme.UiFont(13f, FontStyle.Bold), ForeColor = Color.White,
         };
-        var body = new Label
-        {
-            Text = text, AutoSize = true, MaximumSize = new Size(W - 2 * P, 0),
-            ForeColor = Theme.Muted, Font = Theme.UiFont(9.5f),
-        };
+        var body = new Label { Text = text, ForeColor = Theme.Muted, Font = Theme.UiFont(9.5f) };
+        body.Size = new Size(W - 2 * P, TextRenderer.MeasureText(text, body.Font, new Size(W - 2 * P, 0), TextFormatFlags.WordBreak).Height + S(4));
         var yesBtn = Theme.MakeButton(yes, primary: true, new Size(S(170), S(40)), Theme.Glyph.Check);
+        yesBtn.Width = Math.Max(yesBtn.Width, TextRenderer.MeasureText(yes, yesBtn.Font).Width + S(64));
         var noBtn = Theme.MakeButton(no, primary: false, new Size(S(120), S(40)), Theme.Glyph.Close);
         if (danger) yesBtn.BackColor = Theme.Danger;
         yesBtn.DialogResult = DialogResult.Yes;
