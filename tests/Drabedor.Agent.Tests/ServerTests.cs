@@ -88,11 +88,12 @@ public class ServerTests
             Assert.True(Pump(() => notice == "Merhaba" && title == "Duyuru"));
 
             var answer = false;
+            var before = AgentService.TeamDevice;
             agent.TeamEnrollHandler = a => { admin = a; return Task.FromResult(answer); };
             Curl($"{url}/admin/team?id={agent.Id}&admin=Mehmet", "");
             Assert.True(Pump(() => Curl(url + "/admin/agents").Contains("\"Team\":false")));
             Assert.Equal("Mehmet", admin);
-            Assert.False(AgentService.TeamDevice); // "Hayır" changes nothing
+            Assert.Equal(before, AgentService.TeamDevice); // "Hayır" changes nothing
 
             answer = true;
             var changed = 0;

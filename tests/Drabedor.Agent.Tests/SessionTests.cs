@@ -22,6 +22,7 @@ internal sealed class Desk : IDisposable
         Main = new MainForm(Agent, new Updater(new AgentConfig(updateUrl ?? Url)), startHidden: false);
         Main.Show();
         Assert.True(Pump(() => Curl(Url + "/admin/agents").Contains(Agent.Id + "\"")));
+        if (AgentService.TeamDevice) Task.Run(() => Agent.SetTeamAsync(false)).Wait(); // kept from an earlier run
     }
 
     public string Tech(string action, string query = "", string? body = "") => Curl($"{Url}/tech/{action}?{query}", body);
