@@ -92,16 +92,26 @@ public class HelpTests
     [Fact]
     public void RepairAndBackupRunAgainstTheDatabase()
     {
-        Sql("CREATE DATABASE IF NOT EXISTS evvotia_test; CREATE TABLE IF NOT EXISTS evvotia_test.stok (id INT) ENGINE=MyISAM; INSERT INTO evvotia_test.stok VALUES (1)");
+        // The tools reach MariaDB as a user of the test's own who sees only evvotia_test, whatever else the server holds.
+        var cnf = Directory.CreateDirectory(Path.Combine(Drive, "mysql")).FullName;
+        File.WriteAllText(Path.Combine(cnf, "my.cnf"), "[client]\nuser=drabedor_test\n");
+        Sql("CREATE DATABASE IF NOT EXISTS evvotia_test; CREATE TABLE IF NOT EXISTS evvotia_test.stok (id INT) ENGINE=MyISAM; INSERT INTO evvotia_test.stok VALUES (1); " +
+            "CREATE USER IF NOT EXISTS drabedor_test@localhost; GRANT ALL ON evvotia_test.* TO drabedor_test@localhost");
+        Environment.SetEnvironmentVariable("MYSQL_HOME", cnf);
         try
         {
             Assert.StartsWith("Veritabanı denetlendi", Run("Zenrenix sorun gider (veritabanı onarımı)"));
             Assert.StartsWith("1 veritabanı yedeklendi", Run("İşlem öncesi yedek al"));
             var dump = Directory.GetFiles(Path.Combine(Drive, "prg1", "İşlem Öncesi Yedekler"), "evvotia_test_*.sql").Single();
             Assert.Contains("INSERT INTO `stok`", File.ReadAllText(dump));
+            Sql("DROP DATABASE evvotia_test");
+            Assert.Equal("Yedeklenecek veritabanı bulunamadı.", Run("İşlem öncesi yedek al"));
         }
-        finally { Sql("DROP DATABASE evvotia_test"); }
-        Assert.Equal("Yedeklenecek veritabanı bulunamadı.", Run("İşlem öncesi yedek al"));
+        finally
+        {
+            Environment.SetEnvironmentVariable("MYSQL_HOME", null);
+            Sql("DROP DATABASE IF EXISTS evvotia_test; DROP USER IF EXISTS drabedor_test@localhost");
+        }
     }
 
     [Fact]

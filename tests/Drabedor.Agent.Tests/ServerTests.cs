@@ -117,7 +117,7 @@ public class ServerTests
             var agent = new AgentService(new AgentConfig(url));
             using var main = new MainForm(agent, new Updater(new AgentConfig(url)), startHidden: false);
             main.Show(); // Startup connects
-            Assert.True(Pump(() => Curl(url + "/admin/agents").Contains(agent.Id)));
+            Assert.True(Pump(() => agent.Id != "" && Curl(url + "/admin/agents").Contains(agent.Id)));
 
             Form? Choice() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is MachineChoiceForm);
             var req = Curl($"{url}/admin/choice?id={agent.Id}&other=KASA-2", "").Split('"')[3];

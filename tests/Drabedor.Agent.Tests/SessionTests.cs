@@ -21,7 +21,7 @@ internal sealed class Desk : IDisposable
         Agent = new AgentService(new AgentConfig(Url));
         Main = new MainForm(Agent, new Updater(new AgentConfig(updateUrl ?? Url)), startHidden: false);
         Main.Show();
-        Assert.True(Pump(() => Curl(Url + "/admin/agents").Contains(Agent.Id + "\"")));
+        Assert.True(Pump(() => Agent.Id != "" && Curl(Url + "/admin/agents").Contains(Agent.Id + "\"")));
         if (AgentService.TeamDevice) Task.Run(() => Agent.SetTeamAsync(false)).Wait(); // kept from an earlier run
     }
 

@@ -16,8 +16,8 @@ public class StartTests
     [Fact]
     public void MainWindowShowsItsRowsAndCopiesTheId()
     {
-        using var f = NewMain();
-        f.Show();
+        using var desk = new Desk(); // the ID comes from the server, as the agent registers
+        var f = desk.Main;
         var texts = All(f).Select(c => c.Text).ToList();
         Assert.Contains("Destek İste", texts);
         Assert.Contains("Canlı Destek", texts);
@@ -27,6 +27,7 @@ public class StartTests
         hint.GetType().GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
             .Invoke(hint, [EventArgs.Empty]);
         Assert.Equal("KOPYALANDI ✓", hint.Text);
+        Assert.Equal(desk.Agent.Id, Clipboard.GetText());
         Assert.True(Pump(() => hint.Text == "TIKLA · KOPYALA", 4000)); // 1.5 s later it is back
     }
 

@@ -9,40 +9,42 @@ namespace Drabedor.Agent.Tests;
 /// <summary>Issue 4: support requests, live support, the Zenrenix profile, the city/district lists.</summary>
 public class SupportTests
 {
-    private const string Firma = "CREATE DATABASE IF NOT EXISTS ana; CREATE TABLE IF NOT EXISTS ana.firma (unvan TEXT, vergidairesi TEXT, " +
-        "vergino TEXT, adres TEXT, eposta TEXT, web TEXT, kod TEXT, yetkili TEXT, telefon TEXT, il TEXT, ilce TEXT); DELETE FROM ana.firma;";
+    private const string Firma = "CREATE TABLE ana.firma (unvan TEXT, vergidairesi TEXT, vergino TEXT, adres TEXT, eposta TEXT, web TEXT, " +
+        "kod TEXT, yetkili TEXT, telefon TEXT, il TEXT, ilce TEXT);";
+
+    /// <summary>Runs the test without the machine's ana.firma (the README's profile): it is set aside and put back.</summary>
+    private static void OwnFirma(Action test)
+    {
+        var had = EvvotiaProbe.Mysql("-N", "-B", "-e", "SELECT (SELECT COUNT(*) FROM information_schema.schemata WHERE schema_name = 'ana'), " +
+            "(SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = 'ana' AND table_name = 'firma')").Output.Trim().Split('\t');
+        Sql(had[0] == "0" ? "CREATE DATABASE ana" : had[1] == "1" ? "RENAME TABLE ana.firma TO ana.firma_drabedor_test" : "DO 0");
+        try { test(); }
+        finally { Sql("DROP TABLE IF EXISTS ana.firma; " + (had[0] == "0" ? "DROP DATABASE ana" : had[1] == "1" ? "RENAME TABLE ana.firma_drabedor_test TO ana.firma" : "DO 0")); }
+    }
 
     [Fact]
-    public void ProfileFillsTheFormAndPickersFollowTheCity()
+    public void ProfileFillsTheFormAndPickersFollowTheCity() => OwnFirma(() =>
     {
         Sql(Firma + "INSERT INTO ana.firma VALUES ('ÖRNEK TİCARET', 'Çankaya', '11111111111', '', '', '', '1', 'Ayşe Demir', '05000000000', 'ankara', 'çankaya')");
-        try
-        {
-            using var f = new SupportForm(new AgentService(new AgentConfig("http://127.0.0.1:1")));
-            Assert.Contains(All(f), c => c.Text == "Bilgileriniz Zenrenix kaydınızdan dolduruldu, kontrol edin.");
-            Assert.Equal("ÖRNEK TİCARET", Field<TextBox>(f, "_isyeri").Text);
-            var sehir = Field<Control>(f, "_sehir");
-            var ilce = Field<Control>(f, "_ilce");
-            Assert.Equal(("ANKARA", "ÇANKAYA"), (sehir.Text, ilce.Text));
-            Assert.Contains("KEÇİÖREN", (string[])ilce.GetType().GetProperty("Items")!.GetValue(ilce)!);
-            sehir.Text = "izmir";
-            Assert.Contains("KARŞIYAKA", (string[])ilce.GetType().GetProperty("Items")!.GetValue(ilce)!);
-        }
-        finally { Sql("DROP DATABASE ana"); }
-    }
+        using var f = new SupportForm(new AgentService(new AgentConfig("http://127.0.0.1:1")));
+        Assert.Contains(All(f), c => c.Text == "Bilgileriniz Zenrenix kaydınızdan dolduruldu, kontrol edin.");
+        Assert.Equal("ÖRNEK TİCARET", Field<TextBox>(f, "_isyeri").Text);
+        var sehir = Field<Control>(f, "_sehir");
+        var ilce = Field<Control>(f, "_ilce");
+        Assert.Equal(("ANKARA", "ÇANKAYA"), (sehir.Text, ilce.Text));
+        Assert.Contains("KEÇİÖREN", (string[])ilce.GetType().GetProperty("Items")!.GetValue(ilce)!);
+        sehir.Text = "izmir";
+        Assert.Contains("KARŞIYAKA", (string[])ilce.GetType().GetProperty("Items")!.GetValue(ilce)!);
+    });
 
     [Fact]
-    public void ProfileMissingOrPartial()
+    public void ProfileMissingOrPartial() => OwnFirma(() =>
     {
-        Assert.Null(EvvotiaProbe.ReadProfile()); // no Zenrenix database
+        Assert.Null(EvvotiaProbe.ReadProfile()); // no firma table
         Sql(Firma + "INSERT INTO ana.firma (unvan, il) VALUES ('KISMİ', 'Konya')");
-        try
-        {
-            var p = EvvotiaProbe.ReadProfile()!;
-            Assert.Equal(("KISMİ", "", "Konya", ""), (p.Unvan, p.Yetkili, p.Il, p.Ilce));
-        }
-        finally { Sql("DROP DATABASE ana"); }
-    }
+        var p = EvvotiaProbe.ReadProfile()!;
+        Assert.Equal(("KISMİ", "", "Konya", ""), (p.Unvan, p.Yetkili, p.Il, p.Ilce));
+    });
 
     [Fact]
     public void CityAndDistrictMatching()
