@@ -94,7 +94,9 @@ public sealed class StubServer : IDisposable
         {
             var body = new MemoryStream();
             c.Request.InputStream.CopyTo(body);
-            var q = c.Request.QueryString;
+            // curl sends Turkish letters as raw UTF-8 bytes, which HttpListener reads as Latin-1: escape them back to %XX.
+            var raw = Encoding.GetEncoding(28591).GetBytes(c.Request.RawUrl!).SkipWhile(b => b != '?').Skip(1);
+            var q = System.Web.HttpUtility.ParseQueryString(string.Concat(raw.Select(b => b < 0x80 ? ((char)b).ToString() : $"%{b:X2}")));
             var path = c.Request.Url!.AbsolutePath.TrimEnd('/');
             if (path == "/agent/download" && _exe != null)
             {
