@@ -17,9 +17,12 @@ public class SupportTests
     {
         var had = EvvotiaProbe.Mysql("-N", "-B", "-e", "SELECT (SELECT COUNT(*) FROM information_schema.schemata WHERE schema_name = 'ana'), " +
             "(SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = 'ana' AND table_name = 'firma')").Output.Trim().Split('\t');
-        Sql(had[0] == "0" ? "CREATE DATABASE ana" : had[1] == "1" ? "RENAME TABLE ana.firma TO ana.firma_drabedor_test" : "DO 0");
+        var (setAside, putBack) = had[0] == "0" ? ("CREATE DATABASE ana", "DROP DATABASE ana")
+            : had[1] == "1" ? ("RENAME TABLE ana.firma TO ana.firma_drabedor_test", "RENAME TABLE ana.firma_drabedor_test TO ana.firma")
+            : ("DO 0", "DO 0");
+        Sql(setAside);
         try { test(); }
-        finally { Sql("DROP TABLE IF EXISTS ana.firma; " + (had[0] == "0" ? "DROP DATABASE ana" : had[1] == "1" ? "RENAME TABLE ana.firma_drabedor_test TO ana.firma" : "DO 0")); }
+        finally { Sql("DROP TABLE IF EXISTS ana.firma; " + putBack); }
     }
 
     [Fact]
