@@ -77,6 +77,13 @@ public class SessionTests
 
         Field<Button>(d.Main, "_endSession").PerformClick();
         Assert.True(Pump(() => d.SessionTitle() == "Aktif oturum yok" && d.Status(sid).Contains("\"State\":\"ended\"")));
+
+        // The server's end notification times out: the session still closes.
+        d.Accepted();
+        typeof(AgentService).GetField("_http", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(d.Agent, new System.Net.Http.HttpClient { Timeout = TimeSpan.FromTicks(1) });
+        Field<Button>(d.Main, "_endSession").PerformClick();
+        Assert.True(Pump(() => d.SessionTitle() == "Aktif oturum yok" && !d.Agent.SessionActive));
     }
 
     [Fact]

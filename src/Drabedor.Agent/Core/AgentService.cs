@@ -286,7 +286,7 @@ internal sealed class AgentService
         {
             s.SendControl(new { t = "bye" });
             try { await PostAsync("end", new { id = Id, sid = s.Sid }, CancellationToken.None); }
-            catch (HttpRequestException ex) { Log.Write("Oturum sonu bildirilemedi: " + ex.Message); }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { Log.Write("Oturum sonu bildirilemedi: " + ex.Message); }
         }
         s.Close();
     }
