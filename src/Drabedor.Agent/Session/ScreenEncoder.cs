@@ -118,8 +118,8 @@ namespace Drabedor.Agent.Session
             int ySize = w * h, cw = w / 2;
             fixed (byte* src0 = bgra, dst0 = dst)
             {
-                var src = (byte*)src0;
-                var d = (byte*)dst0;
+                var src = src0;
+                var d = dst0;
                 System.Threading.Tasks.Parallel.For(0, h / 2, new System.Threading.Tasks.ParallelOptions
                 {
                     MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount / 2)

@@ -69,7 +69,7 @@ namespace Drabedor.Agent.UI
             Controls.AddRange(new Control[] { title, desc, status });
 
             var buttons = new List<Button>();
-            foreach (var m in System.Linq.Enumerable.OrderBy(machines, (System.Func<WaMachine, int>)(x => x.id == ownId ? 0 : 1)))
+            foreach (var m in machines.OrderBy(x => x.id == ownId ? 0 : 1))
             {
                 bool own = m.id == ownId;
                 var btn = Theme.MakeButton(own ? m.ad + "  (bu bilgisayar)" : m.ad, primary: own, new Size(cw, S(44)), Theme.Glyph.Monitor);

@@ -230,7 +230,7 @@ internal sealed class MainForm : Form
         ask.Click += (_, _) => OpenSupport();
         _workspace.Controls.Add(ask);
 
-        _liveBtn = (ModernButton)Theme.MakeButton("Canlı Destek", primary: true,
+        _liveBtn = Theme.MakeButton("Canlı Destek", primary: true,
             size: new Size(Inner - ask.Width - 10, 42), glyph: Theme.Glyph.LiveChat);
         _liveBtn.Tone = Theme.LiveTone;
         _liveBtn.Location = new Point(ask.Right + 10, 224);

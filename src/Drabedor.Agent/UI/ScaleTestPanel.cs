@@ -127,7 +127,7 @@ sealed class ScaleTestPanel : Panel
         var ports = SerialPort.GetPortNames().Distinct().OrderBy(p => p.Length).ThenBy(p => p).ToArray();
         _port.Items.Clear();
         _port.Items.AddRange(ports);
-        if (cur != null && System.Linq.Enumerable.Contains(ports, cur)) _port.SelectedItem = cur;
+        if (cur != null && ports.Contains(cur)) _port.SelectedItem = cur;
         else if (ports.Length > 0) _port.SelectedIndex = 0;
         Status(ports.Length == 0 ? "Bu bilgisayarda COM port bulunamadı. Terazinin kablosunu kontrol edin."
                                  : $"{ports.Length} port bulundu: {string.Join(", ", ports)}",
