@@ -9,6 +9,7 @@ namespace Drabedor.Agent.Session;
 /// </summary>
 internal static class KeepAwake
 {
+    private const int PowerRequestDisplayRequired = 0, PowerRequestSystemRequired = 1;
     private static readonly object Gate = new();
     private static int _count;
     private static IntPtr _request;
@@ -33,7 +34,6 @@ internal static class KeepAwake
                     Log.Write("Uyku engellenemedi: PowerCreateRequest");
                     return;
                 }
-                const int PowerRequestDisplayRequired = 0, PowerRequestSystemRequired = 1;
                 var ok = PowerSetRequest(_request, PowerRequestDisplayRequired) &
                          PowerSetRequest(_request, PowerRequestSystemRequired);
                 Log.Write(ok ? "Oturum boyunca uyku ve ekran kapanması engellendi." : $"Uyku engellenemedi (hata {Marshal.GetLastWin32Error()})");
@@ -47,8 +47,8 @@ internal static class KeepAwake
         lock (Gate)
         {
             if (_count == 0 || --_count > 0 || _request == IntPtr.Zero) return;
-            PowerClearRequest(_request, 0);
-            PowerClearRequest(_request, 1);
+            PowerClearRequest(_request, PowerRequestDisplayRequired);
+            PowerClearRequest(_request, PowerRequestSystemRequired);
             CloseHandle(_request);
             _request = IntPtr.Zero;
         }
