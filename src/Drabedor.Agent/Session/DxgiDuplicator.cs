@@ -94,7 +94,7 @@ internal sealed class DxgiDuplicator : IDisposable
 
     private void Open(Rectangle bounds)
     {
-        if (CreateDXGIFactory1(IID_IDXGIFactory1, out var factory) is var fhr && fhr < 0) Check(fhr, "CreateDXGIFactory1");
+        Check(CreateDXGIFactory1(IID_IDXGIFactory1, out var factory), "CreateDXGIFactory1");
         try
         {
             IntPtr output = IntPtr.Zero, adapter = IntPtr.Zero;
@@ -125,10 +125,10 @@ internal sealed class DxgiDuplicator : IDisposable
 
             try
             {
-                int lvl = D3D11CreateDevice(adapter, D3D_DRIVER_TYPE_UNKNOWN, IntPtr.Zero,
+                int hr = D3D11CreateDevice(adapter, D3D_DRIVER_TYPE_UNKNOWN, IntPtr.Zero,
                                             D3D11_CREATE_DEVICE_BGRA_SUPPORT, IntPtr.Zero, 0,
                                             D3D11_SDK_VERSION, out _device, out _, out _context);
-                Check(lvl, "D3D11CreateDevice");
+                Check(hr, "D3D11CreateDevice");
 
                 // DuplicateOutput IDXGIOutput1'te.
                 Guid iid = IID_IDXGIOutput1;
@@ -176,8 +176,7 @@ internal sealed class DxgiDuplicator : IDisposable
             {
                 // Texture2D
                 Guid tiid = IID_ID3D11Texture2D;
-                var hr1 = Marshal.QueryInterface(res, ref tiid, out var tex);
-                Check(hr1, "Texture2D");
+                Check(Marshal.QueryInterface(res, ref tiid, out var tex), "Texture2D");
                 try
                 {
                     if (_staging == IntPtr.Zero)
