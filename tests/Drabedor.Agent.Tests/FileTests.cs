@@ -5,7 +5,7 @@ using static Drabedor.Agent.Tests.Helpers;
 
 namespace Drabedor.Agent.Tests;
 
-/// <summary>Issue 7: files both ways and the chat, through FileTransfer as the session joins it.</summary>
+/// <summary>Files both ways and the chat, through FileTransfer as the session joins it.</summary>
 public class FileTests
 {
     private static readonly string Desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);

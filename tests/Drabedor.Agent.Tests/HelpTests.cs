@@ -7,7 +7,7 @@ using static Drabedor.Agent.Tests.Helpers;
 
 namespace Drabedor.Agent.Tests;
 
-/// <summary>Issue 5: the help window, its ten tools, the video links, the scale page, the Zenrenix edition.</summary>
+/// <summary>The help window, its ten tools, the video links, the scale page, the Zenrenix edition.</summary>
 public class HelpTests
 {
     private static readonly string StubLog = Path.Combine(Path.GetTempPath(), "drabedor-stub-" + Guid.NewGuid() + ".log");

@@ -7,7 +7,7 @@ using static Drabedor.Agent.Tests.Helpers;
 
 namespace Drabedor.Agent.Tests;
 
-/// <summary>Issue 8: video encoding and sending, colour conversion, quality, input and the local lock.</summary>
+/// <summary>Video encoding and sending, colour conversion, quality, input and the local lock.</summary>
 public class MediaTests
 {
     private static byte[] Frame(int w, int h, int shift) =>

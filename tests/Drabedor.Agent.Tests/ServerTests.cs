@@ -9,7 +9,7 @@ using static Drabedor.Agent.Tests.Helpers;
 
 namespace Drabedor.Agent.Tests;
 
-/// <summary>Issue 3: the server link, its pushes, team access, machine choice, the local ID endpoint.</summary>
+/// <summary>The server link, its pushes, team access, machine choice, the local ID endpoint.</summary>
 public class ServerTests
 {
     private static (AgentService Agent, CancellationTokenSource Stop, List<AgentStatus> Statuses) Run(string url)

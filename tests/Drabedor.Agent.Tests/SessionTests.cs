@@ -57,7 +57,7 @@ internal sealed class Desk : IDisposable
     }
 }
 
-/// <summary>Issue 6: connection request, consent, the session card, people, the end.</summary>
+/// <summary>Connection request, consent, the session card, people, the end.</summary>
 public class SessionTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using static Drabedor.Agent.Tests.Helpers;
 
 namespace Drabedor.Agent.Tests;
 
-/// <summary>Issue 2: the main window, its ID box, the KVKK dialog, the tray, the start flags.</summary>
+/// <summary>The main window, its ID box, the KVKK dialog, the tray, the start flags.</summary>
 public class StartTests
 {
     private static MainForm NewMain(bool hidden = false) =>

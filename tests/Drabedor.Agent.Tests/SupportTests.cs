@@ -6,7 +6,7 @@ using static Drabedor.Agent.Tests.Helpers;
 
 namespace Drabedor.Agent.Tests;
 
-/// <summary>Issue 4: support requests, live support, the Zenrenix profile, the city/district lists.</summary>
+/// <summary>Support requests, live support, the Zenrenix profile, the city/district lists.</summary>
 public class SupportTests
 {
     private const string Firma = "CREATE TABLE ana.firma (unvan TEXT, vergidairesi TEXT, vergino TEXT, adres TEXT, eposta TEXT, web TEXT, " +

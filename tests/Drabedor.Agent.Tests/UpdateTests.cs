@@ -8,7 +8,7 @@ using static Drabedor.Agent.Tests.Helpers;
 
 namespace Drabedor.Agent.Tests;
 
-/// <summary>Issue 9: updates, the disk warning, the install and its autostart.</summary>
+/// <summary>Updates, the disk warning, the install and its autostart.</summary>
 public class UpdateTests
 {
     private static string Toasts() => string.Join("|", Application.OpenForms.Cast<Form>().SelectMany(All).Select(c => c.Text));
