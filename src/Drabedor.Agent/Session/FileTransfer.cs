@@ -111,7 +111,7 @@ internal sealed class FileTransfer : IDisposable
                     break;
             }
         }
-        catch (Exception ex) when (ex is System.Text.Json.JsonException or KeyNotFoundException
+        catch (Exception ex) when (ex is JsonException or KeyNotFoundException
             or InvalidOperationException or IOException or UnauthorizedAccessException)
         {
             Log.Write("Dosya aktarım hatası: " + ex.Message);

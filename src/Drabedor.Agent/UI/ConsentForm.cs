@@ -64,7 +64,7 @@ internal sealed class ConsentForm : Form
             Location = new Point(p, S(140)), Size = new Size(innerW, S(120)), Radius = S(13),
             Fill = Theme.Card, AccentTop = Theme.Brand2
         };
-        var preTech = Drabedor.Agent.Core.RebootMarker.TechOf(who);
+        var preTech = RebootMarker.TechOf(who);
         var line1 = new Label
         {
             Text = preTech + " (Zenrenix Yazılım) bilgisayarınıza bağlanmak istiyor.",
@@ -200,7 +200,7 @@ internal sealed class ConsentForm : Form
             // Logo, PNG'nin içindeki görünür piksel sınırlarına göre kırpılıp
             // sol-üstten yerleştiriliyor. Böylece, şeffaf köşelerin de gerçek
             // bir kenar gibi okunması ve kare görünmesi engelleniyor.
-            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             int logoH = S(42);
             int logoW = Math.Max(S(80), (int)Math.Round(logoH * (lg.Width / (double)lg.Height)));
             g.DrawImage(lg, new Rectangle(S(16), S(16), logoW, logoH));

@@ -43,7 +43,7 @@ internal sealed class MainForm : Form
     private readonly Button _sendFile;
     private readonly Button _chat;
     private readonly Timer _updateTimer = new() { Interval = 5 * 60 * 1000 };
-    private readonly Drabedor.Agent.Core.Updater _updater;
+    private readonly Updater _updater;
     private readonly Timer _lockTimer = new() { Interval = 500 };
     private readonly Timer _headerAnim = new() { Interval = 36 };
     private readonly Timer _hoursTimer = new() { Interval = 30000 };
@@ -69,7 +69,7 @@ internal sealed class MainForm : Form
 
     private const string KvkkFull = "6698 sayılı Kişisel Verilerin Korunması Kanunu kapsamında aydınlatma\n\nVeri sorumlusu: Zenrenix Yazılım.\n\n• Uzak destek bağlantısı yalnızca sizin onayınızla kurulur; ekran görüntünüz yalnızca oturum süresince teknisyene aktarılır ve kaydedilmez. Oturumu dilediğiniz an sonlandırabilirsiniz.\n• Destek hizmetini yürütmek için bilgisayar adı, Windows kullanıcı adı, donanım bilgileri ile Zenrenix programındaki firma ünvanı ve vergi bilgileri okunur.\n• Bağlantı kayıtları (tarih, süre, bağlanan teknisyen) hizmet kalitesi ve güvenlik amacıyla saklanır.\n• Gönderdiğiniz dosyalar ve sohbet mesajları yalnızca destek amacıyla kullanılır; sohbet mesajları destek kaydı olarak saklanır.\n\nKVKK'nın 11. maddesindeki haklarınız için Zenrenix Yazılım ile iletişime geçebilirsiniz.";
 
-    public MainForm(AgentService agent, Drabedor.Agent.Core.Updater updater, bool startHidden, bool startMinimized = false)
+    public MainForm(AgentService agent, Updater updater, bool startHidden, bool startMinimized = false)
     {
         _agent = agent;
         _updater = updater;
@@ -253,7 +253,7 @@ internal sealed class MainForm : Form
         });
         _agent.AnyDeskIdChanged += _ => OnUi(() => idLabel.Text = IdText());
         _workspace.Controls.Add(InfoRow("Bilgisayar", Environment.MachineName, 410));
-        _workspace.Controls.Add(InfoRow("Sürüm", Core.Updater.Current.ToString(), 440));
+        _workspace.Controls.Add(InfoRow("Sürüm", Updater.Current.ToString(), 440));
 
         // ——— Oturum alanı
         _sessionCard = new CardPanel { Location = new Point(448, 108), Size = new Size(CardWidth, CardHeight) };
@@ -498,7 +498,7 @@ internal sealed class MainForm : Form
         foreach (var file in toSend) await _agent.SendFileAsync(file);
     }
 
-    private Task CheckDisk() => Core.DiskWatch.CheckAsync(_cts.Token);
+    private Task CheckDisk() => DiskWatch.CheckAsync(_cts.Token);
 
     private bool OnScreen => Visible && WindowState != FormWindowState.Minimized && ActiveForm == this;
 
@@ -517,7 +517,7 @@ internal sealed class MainForm : Form
             if (exe == null) { Toast.Show($"Drabedor güncel (sürüm {Updater.Current})."); return; }
             // Oturum denetim sırasında başlarsa (çift tıklama) güncelleme oturumun ortasında yapılmasın
             if (_agent.SessionActive) return;
-            Core.Log.Write("Kullanıcı güncellemeyi elle başlattı.");
+            Log.Write("Kullanıcı güncellemeyi elle başlattı.");
             _updater.Apply(exe, hidden: !Visible, muted: Visible && !OnScreen);
             _exiting = true;
             Close();
@@ -555,7 +555,7 @@ internal sealed class MainForm : Form
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            Core.Log.Write("Güncelleme kontrolü başarısız, 2 dk sonra tekrar: " + e.Message);
+            Log.Write("Güncelleme kontrolü başarısız, 2 dk sonra tekrar: " + e.Message);
             if (_retryPending) return;
             _retryPending = true;
             var retry = new Timer { Interval = 120_000 };
@@ -830,7 +830,7 @@ internal sealed class MainForm : Form
     private readonly Dictionary<string, MachineChoiceForm> _choices = new();
     private void ShowWindow([CallerLineNumber] int from = 0)
     {
-        if (!Visible) Core.Log.Write($"Pencere açıldı (satır {from}).");
+        if (!Visible) Log.Write($"Pencere açıldı (satır {from}).");
         ShowInTaskbar = true;
         Show();
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
