@@ -57,8 +57,8 @@ namespace Drabedor.Agent.Session
                     Core.Log.Write($"Kodlayıcı yapılandırması reddedildi: {rc}");
                 else
                 {
-                    this._ctx = ctx;
-                    this._cfg = cfg;
+                    _ctx = ctx;
+                    _cfg = cfg;
                 }
             }
 
