@@ -27,7 +27,7 @@ internal sealed class DxgiDuplicator : IDisposable
     private const int DXGI_ERROR_ACCESS_LOST = unchecked((int)0x887A0026);
 
     // vtable slotları
-    private const int IDXGIFACTORY_ENUMADAPTERS = 12;
+    private const int IDXGIFACTORY1_ENUMADAPTERS1 = 12;
     private const int IDXGIADAPTER_ENUMOUTPUTS = 7;
     private const int IDXGIOUTPUT_GETDESC = 7;
     private const int IDXGIOUTPUT1_DUPLICATEOUTPUT = 22;
@@ -100,7 +100,7 @@ internal sealed class DxgiDuplicator : IDisposable
             IntPtr output = IntPtr.Zero, adapter = IntPtr.Zero;
             for (uint a = 0;; a++)
             {
-                if (Call<EnumDel>(factory, IDXGIFACTORY_ENUMADAPTERS).Invoke(factory, a, out var ad) != 0) break;
+                if (Call<EnumDel>(factory, IDXGIFACTORY1_ENUMADAPTERS1).Invoke(factory, a, out var ad) != 0) break;
                 for (uint o = 0;; o++)
                 {
                     if (Call<EnumDel>(ad, IDXGIADAPTER_ENUMOUTPUTS).Invoke(ad, o, out var op) != 0) break;
