@@ -23,7 +23,7 @@ internal static class HelpCatalog
     public static int Usualness(string? edition, string folded)
     {
         if (edition == null || !_usual.TryGetValue(edition, out var usual)) return 0;
-        return usual.Count(x => { var t = Fold(x).Trim(); return t != null && t.Length > 0 && folded.Contains(t); });
+        return usual.Count(x => { var t = Fold(x).Trim(); return t.Length > 0 && folded.Contains(t); });
     }
 
     public static bool IsTool(string? action) => action != null && Tools.Any(t => t.Action == action);
