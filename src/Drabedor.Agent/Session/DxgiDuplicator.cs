@@ -126,8 +126,8 @@ internal sealed class DxgiDuplicator : IDisposable
             try
             {
                 int hr = D3D11CreateDevice(adapter, D3D_DRIVER_TYPE_UNKNOWN, IntPtr.Zero,
-                                            D3D11_CREATE_DEVICE_BGRA_SUPPORT, IntPtr.Zero, 0,
-                                            D3D11_SDK_VERSION, out _device, out _, out _context);
+                                           D3D11_CREATE_DEVICE_BGRA_SUPPORT, IntPtr.Zero, 0,
+                                           D3D11_SDK_VERSION, out _device, out _, out _context);
                 Check(hr, "D3D11CreateDevice");
 
                 // DuplicateOutput IDXGIOutput1'te.
