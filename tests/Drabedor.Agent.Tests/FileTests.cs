@@ -98,6 +98,22 @@ public class FileTests
     }
 
     [Fact]
+    public void InterruptedPasteIsDroppedAndAShortLastFileStillPastesTheRest()
+    {
+        using var d = new Desk();
+        var sid = d.Accepted();
+        d.Tech("send", $"sid={sid}&name=a.txt&clip=1&rel=eski", "a");
+        d.Tech("send", $"sid={sid}&name=b.txt&clip=1&rel=eski&abort=1", "bb");
+        d.Tech("send", $"sid={sid}&name=c.txt&clip=1&rel=yeni", "c");
+        d.Tech("send", $"sid={sid}&name=d.txt&clip=1&rel=yeni&size=10&last=1", "d");
+        Assert.True(Pump(() => Log(d, sid).Contains("\"t\":\"pasted\",\"n\":1")));
+        var copied = new Drabedor.Agent.Session.ClipboardSync().CopiedFiles.Single();
+        Assert.Equal("yeni", Path.GetFileName(copied));
+        Assert.False(Directory.Exists(Path.Combine(Path.GetDirectoryName(copied)!, "eski")));
+        Assert.False(File.Exists(Path.Combine(copied, "d.txt")));
+    }
+
+    [Fact]
     public void CancelledOrOverrunTransferLeavesNoFile()
     {
         using var d = new Desk();

@@ -151,21 +151,23 @@ internal sealed class FileTransfer : IDisposable
         if (_incoming is null) return;
         _incoming.Dispose();
         _incoming = null;
-        if (_received != _incomingSize)
+        bool whole = _received == _incomingSize;
+        if (!whole)
         {
             File.Delete(_incomingPath);
             Log.Write("Dosya eksik geldi, silindi.");
-            return;
+            if (!_incomingToClipboard || !_incomingLastOfPaste) return; // paketin sonuncusuysa gelenler yine yapıştırılır
         }
-        Log.Write($"Dosya alındı: {_incomingPath} ({_received} bayt)");
+        else Log.Write($"Dosya alındı: {_incomingPath} ({_received} bayt)");
 
         var name = Path.GetFileName(_incomingPath);
         if (_incomingToClipboard)
         {
-            if (!_pasteBatch.Any(p => _incomingPath.StartsWith(p + Path.DirectorySeparatorChar)))
+            if (whole && !_pasteBatch.Any(p => _incomingPath.StartsWith(p + Path.DirectorySeparatorChar)))
                 _pasteBatch.Add(_incomingPath);     // tekil dosya (kök düzeyi)
             if (!_incomingLastOfPaste) return; // paket bitmedi
             _pasteRoot = null;                 // paket bitti, sonraki yapıştırma yeni kök alır
+            if (_pasteBatch.Count == 0) return; // pakette tam gelen dosya yok
             // Panoya dosya olarak ver + uygulamada Ctrl+V ile yapıştır.
             _clipboard.SetFiles(_pasteBatch.ToArray());
             int n = _pasteBatch.Count;
@@ -191,6 +193,7 @@ internal sealed class FileTransfer : IDisposable
         _incoming.Dispose();
         _incoming = null;
         try { File.Delete(_incomingPath); } catch (IOException) { }
+        if (_incomingToClipboard) { _pasteBatch.Clear(); _pasteRoot = null; } // yarıda kalan yapıştırma paketi bırakılır
         if (reason is not null) Log.Write("Dosya alımı iptal: " + reason);
     }
 
@@ -271,6 +274,7 @@ internal sealed class FileTransfer : IDisposable
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Log.Write("Dosya gönderilemedi: " + ex.Message);
+            Send(new { t = "fx" }); // istemci yarım aktarımı beklemesin
         }
         finally
         {
