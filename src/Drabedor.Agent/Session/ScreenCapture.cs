@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using Drabedor.Agent.Core;
@@ -89,7 +90,11 @@ namespace Drabedor.Agent.Session
             IntPtr bits;
             _bitmap = CreateDIBSection(_screenDc, ref bmi, 0, out bits, IntPtr.Zero, 0);
             if (_bitmap == IntPtr.Zero)
+            {
+                DeleteDC(_memDc);
+                ReleaseDC(IntPtr.Zero, _screenDc);
                 throw new InvalidOperationException("Ekran tamponu oluşturulamadı.");
+            }
             Bits = bits;
             _oldObject = SelectObject(_memDc, _bitmap);
 
@@ -124,7 +129,7 @@ namespace Drabedor.Agent.Session
                 DropGpu();
                 return false;
             }
-            long now = Environment.TickCount;
+            long now = Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000); // ms; TickCount gibi 24,9 günde dönmez
             if (_dxgi == null)
             {
                 if (_dxgiFailures >= 3 || now < _dxgiRetryAt) return false;
