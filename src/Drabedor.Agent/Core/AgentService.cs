@@ -274,7 +274,7 @@ internal sealed class AgentService
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException or IOException)
         {
             Log.Write("Bağlantı isteği yanıtlanamadı: " + ex.Message);
-            _session?.Close();
+            if (_session is { } s && s.Sid == sid) s.Close(); // yalnız bu isteğin oturumu
         }
     }
 

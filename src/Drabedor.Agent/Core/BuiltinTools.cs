@@ -105,12 +105,24 @@ internal static class BuiltinTools
     {
         long freed = 0;
         var temp = Environment.GetEnvironmentVariable("TEMP") ?? Path.GetTempPath(); // %TEMP%
-        foreach (var f in new DirectoryInfo(temp).EnumerateFiles("*", SearchOption.AllDirectories))
+        foreach (var f in Files(new DirectoryInfo(temp)))
         {
             try { var size = f.Length; f.Delete(); freed += size; }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { } // kullanımdaki dosya
         }
         return (true, freed == 0 ? "Silinecek geçici dosya bulunamadı." : $"{freed / 1048576.0:0.#} MB geçici dosya silindi.");
+    }
+
+    /// <summary>Klasördeki ve alt klasörlerindeki dosyalar; okunamayan alt klasör atlanır.</summary>
+    private static List<FileInfo> Files(DirectoryInfo dir)
+    {
+        var files = dir.GetFiles().ToList();
+        foreach (var sub in dir.GetDirectories())
+        {
+            try { files.AddRange(Files(sub)); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { } // erişim izni olmayan klasör
+        }
+        return files;
     }
 
     private static (bool, string) RestartExplorer()

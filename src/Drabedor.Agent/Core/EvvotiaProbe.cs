@@ -43,7 +43,7 @@ internal static class EvvotiaProbe
             "SELECT unvan, vergidairesi, vergino, adres, eposta, web, kod, yetkili, telefon, il, ilce FROM firma LIMIT 1", Database);
         var f = output.Split('\n')[0].Split('\t');
         if (!ok || f.Length < 11) return null;
-        string V(int i) => f[i] == "NULL" ? "" : f[i].Trim();
+        string V(int i) => f[i].Trim() == "NULL" ? "" : f[i].Trim();
         return new Profile(Database, V(0), V(1), V(2), V(3), V(4), V(5), V(6)) { Yetkili = V(7), Telefon = V(8), Il = V(9), Ilce = V(10) };
     }
 
