@@ -109,6 +109,13 @@ public class SupportTests
             {
                 down.Show();
                 Assert.True(Pump(() => Field<Label>(down, "_msg").Text.StartsWith($"Talebiniz (#{talep}) zaten aktif")));
+                // Live support failing does not free the send button the open request holds.
+                foreach (var (name, text) in new[] { ("_isyeri", "Bakkal"), ("_ad", "Ali Veli"), ("_tel", "0532 123 45 67"), ("_sehir", "ankara"), ("_ilce", "cankaya"), ("_sorun", "Fiş") })
+                    Field<Control>(down, name).Text = text;
+                var live = Field<Button>(down, "_live");
+                typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(live, [EventArgs.Empty]);
+                Assert.True(Pump(() => live.Enabled && Field<Label>(down, "_msg").Text.StartsWith("Sunucuya ulaşılamadı")));
+                Assert.False(Field<Button>(down, "_send").Enabled);
             }
             Curl($"{url}/desk/close?talep={talep}", "");
             using (var closed = new SupportForm(agent))
