@@ -20,7 +20,7 @@ public class StartTests
         var f = desk.Main;
         var texts = All(f).Select(c => c.Text).ToList();
         Assert.Contains("Destek İste", texts);
-        Assert.Contains("Canlı Destek", texts);
+        Assert.Contains(SupportForm.OffHours(DateTime.Now) ? "Şu an mesai\nsaatleri dışındayız" : "Canlı Destek", texts); // the live button follows office hours
         Assert.Contains("Drabedor ID", texts);
         Assert.Contains(Updater.Current.ToString(), texts);
         var hint = All(f).OfType<Label>().Single(l => l.Text == "TIKLA · KOPYALA");
